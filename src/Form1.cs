@@ -124,7 +124,7 @@ namespace IxdeRo
                 }
                 log.gravarLog("Gerando o hash de identificacao");
                 HardwareInformation hardware = new HardwareInformation();
-                ConfigurationManager.AppSettings["hash"] = hardware.Value();
+                AppDomain.CurrentDomain.SetData("hash", hardware.Value());
 
                 log.gravarLog("Coletando informacoes da maquina");
                 Maquina maquina = hardware.getMaquina();
@@ -132,7 +132,7 @@ namespace IxdeRo
 
                 // This reads back the "hash" value written just above, so the two steps must stay
                 // in this order.
-                maquina.hashIdentificacao = ConfigurationManager.AppSettings["hash"];
+                maquina.hashIdentificacao = (string)AppDomain.CurrentDomain.GetData("hash");
 
                 log.gravarLog("Carregando mac address");
                 maquina.mac_address = maquina.getMacAddress();
@@ -146,9 +146,9 @@ namespace IxdeRo
                 // in the JSON.
                 string json = ser.Serialize(maquina);
 
-                ConfigurationManager.AppSettings["identificacao"] = json;
+                AppDomain.CurrentDomain.SetData("identificacao", json);
 
-                log.gravarLog("---------------------> Generate hash -->" + ConfigurationManager.AppSettings["hash"]);
+                log.gravarLog("---------------------> Generate hash -->" + (string)AppDomain.CurrentDomain.GetData("hash"));
                 log.gravarLog("---------------------> SO -->" + Environment.OSVersion.ToString());
 
                 Versao vs = new Versao();

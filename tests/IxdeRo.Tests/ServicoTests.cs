@@ -1,0 +1,250 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using IxdeRo.hardware;
+using Xunit;
+
+namespace IxdeRo.Tests
+{
+    // Os testes dividem a porta 8443, o log.txt e a store da maquina, por isso ficam numa so classe.
+    public class ServicoTests
+    {
+        private const string SERIAL_ASSINATURA = "6F0473309CC7CA8576FFBD46DE20513428D4E03F";
+        private const string SERIAL_SERVIDOR = "D7190C59503BC758F43ACF81A6C0F55E01DB9CA5";
+        private static readonly string pasta = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string pastaAssociacao = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+
+        public ServicoTests()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = delegate { return true; };
+            // Em processo o Form1 nao acha o .p12 (sem a barra no fim da pasta): os certificados entram antes.
+            var certutil = new ProcessStartInfo("Certutil", "-p PFX_PASSWORD -importpfx \"" + Path.Combine(pasta, "eldanex01.p12") + "\"");
+            certutil.UseShellExecute = false;
+            Process.Start(certutil).WaitForExit();
+        }
+
+        [Fact]
+        public void Inicio_InstalaCertificadosAssociaPortaEResponde()
+        {
+            RemoverCertificados();
+            string log = Path.Combine(pasta, "log.txt");
+            File.Delete(log);
+            using (Process programa = IniciarPrograma())
+            {
+                try
+                {
+                    Assert.True(Esperar(() => Buscar() != null), "o servidor nao respondeu");
+                }
+                finally
+                {
+                    programa.Kill();
+                }
+            }
+            Assert.Contains(Certificados(), c => c.Contains(SERIAL_ASSINATURA));
+            Assert.Contains(Certificados(), c => c.Contains(SERIAL_SERVIDOR));
+            string texto = File.ReadAllText(log);
+            Assert.Contains("Comando Shell -->Certutil -p **** -importpfx", texto);
+            Assert.DoesNotContain("PFX_PASSWORD", texto);
+            Assert.Contains("Comando Shell -->netsh http add sslcert ipport=0.0.0.0:8443 certhash=BB2EF6E689B22E251C8B4A017AA65B5A57D0AAB5 appid={", texto);
+        }
+
+        [Fact]
+        public void Inicio_SemArquivoDoCertificado_RegistraErro()
+        {
+            RemoverCertificados();
+            string log = Path.Combine(pasta, "log.txt");
+            File.Delete(log);
+            string p12 = Path.Combine(pasta, "eldanex01.p12");
+            File.Move(p12, p12 + ".fora");
+            try
+            {
+                using (Process programa = IniciarPrograma())
+                {
+                    try
+                    {
+                        Assert.True(Esperar(() => File.Exists(log) && File.ReadAllText(log).Contains("Erro ao iniciar o servico:")), "nenhum erro no log");
+                    }
+                    finally
+                    {
+                        if (!programa.HasExited)
+                        {
+                            programa.Kill();
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                File.Move(p12 + ".fora", p12);
+            }
+            Assert.Contains("Erro ao iniciar o servico:Não foi possivel instalar o certificado.", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void Servidor_RespondeIdentificacaoDaMaquina()
+        {
+            using (Form1 form = AbrirForm())
+            {
+                try
+                {
+                    var json = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(Buscar());
+                    Maquina maquina = new Maquina();
+                    Assert.Equal(new HardwareInformation().Value(), json["hashIdentificacao"]);
+                    Assert.Equal(maquina.getMacAddress(), json["mac_address"]);
+                    Assert.Equal(maquina.getLocalIPAddress(), json["ip_host"]);
+                }
+                finally
+                {
+                    Campo<Servidor>(form, "MWS").PararServidor();
+                }
+            }
+        }
+
+        [Fact]
+        public void Menu_MostraStatusAtivoEVersao()
+        {
+            using (Form1 form = AbrirForm())
+            {
+                try
+                {
+                    Stopwatch relogio = Stopwatch.StartNew();
+                    while (relogio.ElapsedMilliseconds < 5500)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(50);
+                    }
+                    Assert.Equal("Status: Ativo", Campo<ToolStripMenuItem>(form, "tsmStatus").Text);
+                    Assert.Equal("Versão: v" + typeof(Form1).Assembly.GetName().Version, Campo<ToolStripMenuItem>(form, "tsmVersao").Text);
+                }
+                finally
+                {
+                    Campo<Servidor>(form, "MWS").PararServidor();
+                }
+            }
+        }
+
+        [Fact]
+        public void Sair_RespondidoNao_MantemServidorEAssociacao()
+        {
+            using (Form1 form = AbrirForm())
+            {
+                try
+                {
+                    var resposta = new System.Windows.Forms.Timer { Interval = 500 };
+                    resposta.Tick += delegate
+                    {
+                        foreach (Form aberto in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray())
+                        {
+                            resposta.Stop();
+                            aberto.DialogResult = DialogResult.No;
+                        }
+                    };
+                    resposta.Start();
+                    Campo<ToolStripMenuItem>(form, "tsmSair").PerformClick();
+                    Assert.NotNull(Buscar());
+                    Assert.True(File.Exists(Path.Combine(pastaAssociacao, "8443.cer")));
+                    Assert.True(File.Exists(Path.Combine(pastaAssociacao, "8443.pvk")));
+                }
+                finally
+                {
+                    Campo<Servidor>(form, "MWS").PararServidor();
+                }
+            }
+        }
+
+        [Fact]
+        public void PararServidor_EncerraThreadEFechaPorta()
+        {
+            using (Form1 form = AbrirForm())
+            {
+                Servidor servidor = Campo<Servidor>(form, "MWS");
+                servidor.PararServidor();
+                Assert.Equal("Parado", servidor.RetornaStatusThread());
+                Assert.Throws<WebException>(() => Buscar());
+            }
+        }
+
+        private static Form1 AbrirForm()
+        {
+            Form1 form = new Form1();
+            form.Show();
+            return form;
+        }
+
+        private static T Campo<T>(Form1 form, string nome)
+        {
+            return (T)typeof(Form1).GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        private static Process IniciarPrograma()
+        {
+            var mono = new ProcessStartInfo("mono", "\"" + Path.Combine(pasta, "IxdeRo.exe") + "\"");
+            mono.UseShellExecute = false;
+            return Process.Start(mono);
+        }
+
+        private static bool Esperar(Func<bool> condicao)
+        {
+            Stopwatch relogio = Stopwatch.StartNew();
+            while (relogio.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                try
+                {
+                    if (condicao())
+                    {
+                        return true;
+                    }
+                }
+                catch (WebException)
+                {
+                }
+                Thread.Sleep(500);
+            }
+            return false;
+        }
+
+        private static string Buscar()
+        {
+            var pedido = (HttpWebRequest)WebRequest.Create("https://127.0.0.1:8443/");
+            pedido.KeepAlive = false;
+            pedido.Timeout = 5000;
+            using (WebResponse resposta = pedido.GetResponse())
+            using (var leitor = new StreamReader(resposta.GetResponseStream()))
+            {
+                return leitor.ReadToEnd();
+            }
+        }
+
+        private static List<string> Certificados()
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            List<string> textos = store.Certificates.Cast<X509Certificate2>().Select(c => c.ToString()).ToList();
+            store.Close();
+            return textos;
+        }
+
+        private static void RemoverCertificados()
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            foreach (X509Certificate2 cert in store.Certificates.Cast<X509Certificate2>().ToList())
+            {
+                if (cert.ToString().Contains(SERIAL_ASSINATURA) || cert.ToString().Contains(SERIAL_SERVIDOR))
+                {
+                    store.Remove(cert);
+                }
+            }
+            store.Close();
+            Assert.DoesNotContain(Certificados(), c => c.Contains(SERIAL_SERVIDOR));
+        }
+    }
+}
