@@ -91,80 +91,60 @@ namespace IxdeRo.Tests
         [Fact]
         public void Servidor_RespondeIdentificacaoDaMaquina()
         {
-            using (Form1 form = AbrirForm())
+            ComServidor(form =>
             {
-                try
-                {
-                    var json = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(Buscar());
-                    Maquina maquina = new Maquina();
-                    Assert.Equal(new HardwareInformation().Value(), json["hashIdentificacao"]);
-                    Assert.Equal(maquina.getMacAddress(), json["mac_address"]);
-                    Assert.Equal(maquina.getLocalIPAddress(), json["ip_host"]);
-                }
-                finally
-                {
-                    Campo<Servidor>(form, "MWS").PararServidor();
-                }
-            }
+                var json = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(Buscar());
+                Maquina maquina = new Maquina();
+                Assert.Equal(new HardwareInformation().Value(), json["hashIdentificacao"]);
+                Assert.Equal(maquina.getMacAddress(), json["mac_address"]);
+                Assert.Equal(maquina.getLocalIPAddress(), json["ip_host"]);
+            });
         }
 
         [Fact]
         public void Menu_MostraStatusAtivoEVersao()
         {
-            using (Form1 form = AbrirForm())
+            ComServidor(form =>
             {
-                try
+                Stopwatch relogio = Stopwatch.StartNew();
+                while (relogio.ElapsedMilliseconds < 5500)
                 {
-                    Stopwatch relogio = Stopwatch.StartNew();
-                    while (relogio.ElapsedMilliseconds < 5500)
-                    {
-                        Application.DoEvents();
-                        Thread.Sleep(50);
-                    }
-                    Assert.Equal("Status: Ativo", Campo<ToolStripMenuItem>(form, "tsmStatus").Text);
-                    Assert.Equal("Versão: v" + typeof(Form1).Assembly.GetName().Version, Campo<ToolStripMenuItem>(form, "tsmVersao").Text);
+                    Application.DoEvents();
+                    Thread.Sleep(50);
                 }
-                finally
-                {
-                    Campo<Servidor>(form, "MWS").PararServidor();
-                }
-            }
+                Assert.Equal("Status: Ativo", Campo<ToolStripMenuItem>(form, "tsmStatus").Text);
+                Assert.Equal("Versão: v" + typeof(Form1).Assembly.GetName().Version, Campo<ToolStripMenuItem>(form, "tsmVersao").Text);
+            });
         }
 
         [Fact]
         public void Sair_RespondidoNao_MantemServidorEAssociacao()
         {
-            using (Form1 form = AbrirForm())
+            ComServidor(form =>
             {
-                try
+                var resposta = new System.Windows.Forms.Timer { Interval = 500 };
+                resposta.Tick += delegate
                 {
-                    var resposta = new System.Windows.Forms.Timer { Interval = 500 };
-                    resposta.Tick += delegate
+                    foreach (Form aberto in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray())
                     {
-                        foreach (Form aberto in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray())
-                        {
-                            resposta.Stop();
-                            aberto.DialogResult = DialogResult.No;
-                        }
-                    };
-                    resposta.Start();
-                    Campo<ToolStripMenuItem>(form, "tsmSair").PerformClick();
-                    Assert.NotNull(Buscar());
-                    Assert.True(File.Exists(Path.Combine(pastaAssociacao, "8443.cer")));
-                    Assert.True(File.Exists(Path.Combine(pastaAssociacao, "8443.pvk")));
-                }
-                finally
-                {
-                    Campo<Servidor>(form, "MWS").PararServidor();
-                }
-            }
+                        resposta.Stop();
+                        aberto.DialogResult = DialogResult.No;
+                    }
+                };
+                resposta.Start();
+                Campo<ToolStripMenuItem>(form, "tsmSair").PerformClick();
+                Assert.NotNull(Buscar());
+                Assert.True(File.Exists(Path.Combine(pastaAssociacao, "8443.cer")));
+                Assert.True(File.Exists(Path.Combine(pastaAssociacao, "8443.pvk")));
+            });
         }
 
         [Fact]
         public void PararServidor_EncerraThreadEFechaPorta()
         {
-            using (Form1 form = AbrirForm())
+            using (Form1 form = new Form1())
             {
+                form.Show();
                 Servidor servidor = Campo<Servidor>(form, "MWS");
                 servidor.PararServidor();
                 Assert.Equal("Parado", servidor.RetornaStatusThread());
@@ -172,11 +152,21 @@ namespace IxdeRo.Tests
             }
         }
 
-        private static Form1 AbrirForm()
+        // Abre o Form1 no processo do teste (Form1_Load inicia o servidor) e para o servidor no fim
+        private static void ComServidor(Action<Form1> teste)
         {
-            Form1 form = new Form1();
-            form.Show();
-            return form;
+            using (Form1 form = new Form1())
+            {
+                form.Show();
+                try
+                {
+                    teste(form);
+                }
+                finally
+                {
+                    Campo<Servidor>(form, "MWS").PararServidor();
+                }
+            }
         }
 
         private static T Campo<T>(Form1 form, string nome)
