@@ -20,6 +20,7 @@ namespace IxdeRo.Tests
         private const string SERIAL_ASSINATURA = "6F0473309CC7CA8576FFBD46DE20513428D4E03F";
         private const string SERIAL_SERVIDOR = "D7190C59503BC758F43ACF81A6C0F55E01DB9CA5";
         private static readonly string pasta = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string arquivoLog = Path.Combine(pasta, "log.txt");
         private static readonly string pastaAssociacao = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
 
         public ServicoTests()
@@ -34,23 +35,9 @@ namespace IxdeRo.Tests
         [Fact]
         public void Inicio_InstalaCertificadosAssociaPortaEResponde()
         {
-            RemoverCertificados();
-            string log = Path.Combine(pasta, "log.txt");
-            File.Delete(log);
-            using (Process programa = IniciarPrograma())
-            {
-                try
-                {
-                    Assert.True(Esperar(() => Buscar() != null), "o servidor nao respondeu");
-                }
-                finally
-                {
-                    programa.Kill();
-                }
-            }
+            string texto = ExecutarPrograma(() => Buscar() != null, "o servidor nao respondeu");
             Assert.Contains(Certificados(), c => c.Contains(SERIAL_ASSINATURA));
             Assert.Contains(Certificados(), c => c.Contains(SERIAL_SERVIDOR));
-            string texto = File.ReadAllText(log);
             Assert.Contains("Comando Shell -->Certutil -p **** -importpfx", texto);
             Assert.DoesNotContain("PFX_PASSWORD", texto);
             Assert.Contains("Comando Shell -->netsh http add sslcert ipport=0.0.0.0:8443 certhash=BB2EF6E689B22E251C8B4A017AA65B5A57D0AAB5 appid={", texto);
@@ -59,33 +46,17 @@ namespace IxdeRo.Tests
         [Fact]
         public void Inicio_SemArquivoDoCertificado_RegistraErro()
         {
-            RemoverCertificados();
-            string log = Path.Combine(pasta, "log.txt");
-            File.Delete(log);
             string p12 = Path.Combine(pasta, "eldanex01.p12");
             File.Move(p12, p12 + ".fora");
             try
             {
-                using (Process programa = IniciarPrograma())
-                {
-                    try
-                    {
-                        Assert.True(Esperar(() => File.Exists(log) && File.ReadAllText(log).Contains("Erro ao iniciar o servico:")), "nenhum erro no log");
-                    }
-                    finally
-                    {
-                        if (!programa.HasExited)
-                        {
-                            programa.Kill();
-                        }
-                    }
-                }
+                string texto = ExecutarPrograma(() => File.Exists(arquivoLog) && File.ReadAllText(arquivoLog).Contains("Erro ao iniciar o servico:"), "nenhum erro no log");
+                Assert.Contains("Erro ao iniciar o servico:Não foi possivel instalar o certificado.", texto);
             }
             finally
             {
                 File.Move(p12 + ".fora", p12);
             }
-            Assert.Contains("Erro ao iniciar o servico:Não foi possivel instalar o certificado.", File.ReadAllText(log));
         }
 
         [Fact]
@@ -174,11 +145,29 @@ namespace IxdeRo.Tests
             return (T)typeof(Form1).GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
-        private static Process IniciarPrograma()
+        // Inicia o programa de verdade (mono IxdeRo.exe) com a store sem os certificados, espera a condicao,
+        // encerra o programa e devolve o log.
+        private static string ExecutarPrograma(Func<bool> condicao, string falha)
         {
+            RemoverCertificados();
+            File.Delete(arquivoLog);
             var mono = new ProcessStartInfo("mono", "\"" + Path.Combine(pasta, "IxdeRo.exe") + "\"");
             mono.UseShellExecute = false;
-            return Process.Start(mono);
+            using (Process programa = Process.Start(mono))
+            {
+                try
+                {
+                    Assert.True(Esperar(condicao), falha);
+                }
+                finally
+                {
+                    if (!programa.HasExited)
+                    {
+                        programa.Kill();
+                    }
+                }
+            }
+            return File.ReadAllText(arquivoLog);
         }
 
         private static bool Esperar(Func<bool> condicao)
