@@ -73,13 +73,13 @@ namespace IxdeRo
                 // Each lookup scans LocalMachine\My for a certificate whose ToString() text
                 // contains a fixed hex string. An empty result means no match, and null means the
                 // store could not be read.
-                if (cert.Equals(""))
+                if (cert == null || cert.Equals(""))
                 {
                     log.gravarLog("---------------------> Certificado não localizado! Realizando a instalação do mesmo.");
                     InstalarCertificado();
                     log.gravarLog("---------------------> Verificando se o NOVO certificado foi instalado.");
                     cert = getCertificado();
-                    if (cert.Equals(""))
+                    if (cert == null || cert.Equals(""))
                     {
                         throw new Exception("Não foi possivel instalar o certificado.");
                     }
@@ -87,7 +87,7 @@ namespace IxdeRo
 
                 string certLocal = getCertificadoLocal();
 
-                if (certLocal.Equals(""))
+                if (certLocal == null || certLocal.Equals(""))
                 {
                     log.gravarLog("---------------------> Certificado local não localizado! Realizando a instalação do mesmo.");
                     // The same single .p12 file is imported whichever certificate is missing. The
@@ -344,15 +344,17 @@ namespace IxdeRo
             processStartInfo.UseShellExecute = false;
             processStartInfo.CreateNoWindow = true;
 
-            var process = new Process();
-            process.StartInfo = processStartInfo;
-            process.Start();
-            //Aguarda 10 segundos
-            if (!process.WaitForExit(10000))
+            using (var process = new Process())
             {
-                // The process is killed only after the 10000 ms wait runs out. The method returns
-                // true whether or not the command finished.
-                process.Kill();
+                process.StartInfo = processStartInfo;
+                process.Start();
+                //Aguarda 10 segundos
+                if (!process.WaitForExit(10000))
+                {
+                    // The process is killed only after the 10000 ms wait runs out. The method returns
+                    // true whether or not the command finished.
+                    process.Kill();
+                }
             }
             return true;
         }
