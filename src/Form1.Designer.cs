@@ -55,7 +55,7 @@ namespace IxdeRo
             this.tsmSair.Name = "tsmSair";
             this.tsmSair.Size = new System.Drawing.Size(114, 22);
             this.tsmSair.Text = "Sair";
-            this.tsmSair.Click += new System.EventHandler(this.contextMenuStrip1_Click);
+            this.tsmSair.Click += new System.EventHandler(this.tsmSair_Click);
             // 
             // tsmStatus
             // 

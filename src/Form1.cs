@@ -24,7 +24,7 @@ namespace IxdeRo
             InitializeComponent();
         }
 
-        private void contextMenuStrip1_Click(object sender, EventArgs e)
+        private void tsmSair_Click(object sender, EventArgs e)
         {
             if (MessageBox.Show("Deseja sair do sistema?", this.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
