@@ -28,7 +28,6 @@ namespace IxdeRo
         {
             if (MessageBox.Show("Deseja sair do sistema?", this.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
-                var log = new Logger();
                 /*
                  * Remocao da associacao do certificado com a porta
                  */
@@ -176,7 +175,6 @@ namespace IxdeRo
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             try
             {
-                Logger log = new Logger();
                 store.Open(OpenFlags.ReadOnly);
                 string result = "";
                 X509Certificate2Collection certCollection = store.Certificates;
@@ -209,7 +207,6 @@ namespace IxdeRo
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             try
             {
-                Logger log = new Logger();
                 store.Open(OpenFlags.ReadOnly);
                 string result = "";
                 X509Certificate2Collection certCollection = store.Certificates;
