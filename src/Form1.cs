@@ -147,7 +147,7 @@ namespace IxdeRo
 
                 AppDomain.CurrentDomain.SetData("identificacao", json);
 
-                log.gravarLog("---------------------> Generate hash -->" + (string)AppDomain.CurrentDomain.GetData("hash"));
+                log.gravarLog("---------------------> Generate hash -->" + AppDomain.CurrentDomain.GetData("hash"));
                 log.gravarLog("---------------------> SO -->" + Environment.OSVersion.ToString());
 
                 Versao vs = new Versao();
